@@ -15,6 +15,13 @@ sealed class CaptionWindow:Window{
 internal bool OnlyTime{get;set;}internal bool ShowPrevious{get;set;}internal double CueScale{get;set;}internal double TimeScale{get;set;}
 internal string Monitor{get;}
 /// <summary>
+/// A borderless, transparent, topmost window for one screen, not in the taskbar and never activated: the
+/// time sits at the top of root and the previous, current and next panels at the bottom. Once its handle
+/// exists it is made click-through and layered and is placed over the screen's bounds in device pixels.
+/// </summary>
+internal CaptionWindow(wf::Screen screen){Monitor=screen.DeviceName;CueScale=TimeScale=1;WindowStyle=WindowStyle.None;AllowsTransparency=true;Background=Brushes.Transparent;Topmost=true;ShowInTaskbar=false;ShowActivated=false;ResizeMode=ResizeMode.NoResize;time=new TextBlock{Foreground=Brushes.White,FontWeight=FontWeights.Bold,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Top};previous=new Border();current=new Border();next=new Border();bottom=new StackPanel{VerticalAlignment=VerticalAlignment.Bottom};bottom.Children.Add(previous);bottom.Children.Add(current);bottom.Children.Add(next);root=new Grid();root.Children.Add(time);root.Children.Add(bottom);Content=root;
+SourceInitialized+=(_,_)=>{var h=new WindowInteropHelper(this).Handle;SetWindowLong(h,-20,GetWindowLong(h,-20)|0x080800A0);var b=screen.Bounds;SetWindowPos(h,IntPtr.Zero,b.Left,b.Top,b.Width,b.Height,0x0014);RefreshLayout();};}
+/// <summary>
 /// Sizes root to the client area in layout units by passing client pixels through
 /// TransformFromDevice. For example, 1920 px at 150% scaling gives 1280. Differences of half a unit
 /// or less are ignored. A real resize clears contentKey, so the next Update repaints with the new

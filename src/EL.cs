@@ -62,10 +62,10 @@ namespace App {
                 JsonNode settings = JsonNode.Parse("{\"values\":{\"r\":8,\"s\":13,\"x\":1920,\"y\":1080},\"warnings\":{}}");
                 // GetField returns null for a field that doesn't exist, so renaming any of these
                 // private members makes the test fail with NullReferenceException.
-                target.type.GetField("j", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, settings);
-                target.type.GetField("k", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, JsonNode.Parse("{\"a\":{\"r\":11,\"s\":5,\"t\":0},\"b\":{\"r\":9,\"s\":9,\"t\":2},\"c\":{\"r\":10,\"s\":9,\"t\":3},\"d\":{\"r\":10,\"s\":12,\"t\":4},\"e\":{\"r\":9,\"s\":8,\"t\":5},\"f\":{\"r\":10,\"s\":7,\"t\":6},\"g\":{\"r\":10,\"s\":10,\"t\":7},\"h\":{\"r\":9,\"s\":10,\"t\":8},\"i\":{\"r\":14,\"s\":11,\"t\":9},\"j\":{\"r\":12,\"s\":8,\"t\":10},\"k\":{\"r\":12,\"s\":7,\"t\":11}}"));
-                BridgeServer timer = (BridgeServer)target.type.GetField("r", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target.window);
-                MidiInput timecodeReceive = (MidiInput)target.type.GetField("n", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target.window);
+                target.type.GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, settings);
+                target.type.GetField("document", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, JsonNode.Parse("{\"a\":{\"r\":11,\"s\":5,\"t\":0},\"b\":{\"r\":9,\"s\":9,\"t\":2},\"c\":{\"r\":10,\"s\":9,\"t\":3},\"d\":{\"r\":10,\"s\":12,\"t\":4},\"e\":{\"r\":9,\"s\":8,\"t\":5},\"f\":{\"r\":10,\"s\":7,\"t\":6},\"g\":{\"r\":10,\"s\":10,\"t\":7},\"h\":{\"r\":9,\"s\":10,\"t\":8},\"i\":{\"r\":14,\"s\":11,\"t\":9},\"j\":{\"r\":12,\"s\":8,\"t\":10},\"k\":{\"r\":12,\"s\":7,\"t\":11}}"));
+                BridgeServer timer = (BridgeServer)target.type.GetField("server", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target.window);
+                MidiInput timecodeReceive = (MidiInput)target.type.GetField("midi", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target.window);
                 InvokeUpdate(ref target);
                 // ReferenceEquals checks that the update keeps the same string instance when
                 // nothing changed. An equal but rebuilt document would fail this check.
@@ -77,8 +77,9 @@ namespace App {
                 
                 // This is the same node instance stored in the window, so the change is visible
                 // without setting the field again.
-                settings["b"] = false;
-                target.type.GetField("nv", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, true);
+                settings[qa.Resources.El()] = false;
+                settings[qa.Resources.EM()] = LantebexBridge.SendPort;
+                target.type.GetField("tabletDocumentDirty", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, true);
                 InvokeUpdate(ref target);
                 Verify(!ReferenceEquals(previous, timer.Document), "The time did not update after receiving a Stop All SysEx.");
                 previous = timer.Document;
@@ -117,7 +118,7 @@ namespace App {
             VerifyOrThrow(TimecodeParser.ParseSeconds("00:00:00:00", 3) == 0, "Midnight should be zero seconds.");
             // ParseSeconds uses its own receiver, so decoder still holds the 3912 s from the full
             // frame above.
-            VerifyOrThrow(decoder.Seconds - TimecodeParser.ParseSeconds("02:10:12:00", 3) == 312, "SusQtr and SubtRec-LANTEBEX get out of sync.");
+            VerifyOrThrow(decoder.Seconds - TimecodeParser.ParseSeconds("01:00:00:00", 3) == 312, "SusQtr and SubtRec-LANTEBEX get out of sync.");
             
             decoder = new();
             // Eight quarter-frame nibbles encode 01:05:12:00 with rate code 3. The piece number
@@ -136,9 +137,9 @@ namespace App {
             decoder.ProcessFullFrame([0xf0,0x7f,0x7f,0x01,0x01,0x40,0x01,0x00,0x00,0xf7], 4);
             VerifyOrThrow(decoder.Seconds == 3_600, "Timing at 16:02:05:00 should still be midnight.");
             
-            VerifyOrThrow(Math.Abs(TimecodeParser.ParseSeconds("02:10:12:00", 2) - 3_599.9964) < .001, "One frame before midnight at 25 fps should be 1/25 of a second early.");
-            VerifyOrThrow(TimecodeParser.ParseSeconds("00:00:12:15", 0) == 300.5, "12:15 at 24 fps is 12.625 s.");
-            VerifyOrThrow(TimecodeParser.ParseSeconds("00:00:12:15", 1) == 300.4, "12:15 at 25 fps is 13.6 s.");
+            VerifyOrThrow(Math.Abs(TimecodeParser.ParseSeconds("01:00:00:00", 2) - 3_599.9964) < .001, "One hour of drop-frame timecode should be 3.6 ms short of an hour.");
+            VerifyOrThrow(TimecodeParser.ParseSeconds("00:00:12:15", 0) == 12.625, "12:15 at 24 fps is 12.625 s.");
+            VerifyOrThrow(TimecodeParser.ParseSeconds("00:00:12:15", 1) == 12.6, "12:15 at 25 fps is 12.6 s.");
             
             decoder = new();
             // Sending the pieces 7 down to 0 reverses direction, and the expected value is two
@@ -170,14 +171,13 @@ namespace App {
             VerifyOrThrow(convertedData.ave("a", "b", imageTrack) && !convertedData.ave("backup", "b", imageTrack), "Data Track was not parsed.");
             
             string errors = "";
-            VerifyOrThrow(ImportService.A("BBC", 30) == 16, "User should be able to change framerate.");
-            VerifyOrThrow(ImportService.A("EURO", 24) == 62.5, "Euroview should be fixed 24 fps.");
-            VerifyOrThrow(ImportService.A("MULTISCREEN", 25) == 3_662.4, "MultiScreen should be fixed 25 fps.");
+            VerifyOrThrow(SubtitleLoader.A("00:00:16:00", 30) == 16, "User should be able to change framerate.");
+            VerifyOrThrow(SubtitleLoader.A("00:01:02:12", 24) == 62.5, "Euroview should be fixed 24 fps.");
+            VerifyOrThrow(SubtitleLoader.A("01:01:02:10", 25) == 3_662.4, "MultiScreen should be fixed 25 fps.");
             bool caught = false;
-            // The same call that returned 3662.4 above must now throw, so these checks depend on
-            // their order.
+            // Frame 25 does not exist at 25 fps.
             try {
-                ImportService.A("MULTISCREEN", 25);
+                SubtitleLoader.A("01:01:02:25", 25);
             } catch (InvalidOperationException) {
                 caught = true;
             }
@@ -197,20 +197,20 @@ namespace App {
                 string hashBefore = ComputeFileHash(path);
                 // Serializing as object uses the runtime type, so all properties of the returned
                 // value appear in the node.
-                JsonNode node = JsonSerializer.SerializeToNode<object>(ImportService.A(path, "", bbcStreaming ? "a" : null, 30, null), (JsonSerializerOptions)null);
-                VerifyOrThrow(node["Stream"].AsArray().Count > 0, "There are no stream elements in the converted repeated text.");
+                JsonNode node = JsonSerializer.SerializeToNode<object>(SubtitleLoader.A(path, "", bbcStreaming ? "a" : null, 30, null), (JsonSerializerOptions)null);
+                VerifyOrThrow(node[qa.Resources.ds()].AsArray().Count > 0, "There are no stream elements in the converted repeated text.");
                 VerifyOrThrow(hashBefore == ComputeFileHash(path), "The file really changed while reading the XML file.");
                 
                 HashSet<string> usedAreas = [];
-                foreach (JsonNode streamElement in node["Stream"].AsArray()) {
-                    string areaReference = streamElement["AreaRef"]?.GetValue<string>();
+                foreach (JsonNode streamElement in node[qa.Resources.ds()].AsArray()) {
+                    string areaReference = streamElement[qa.Resources.cv()]?.GetValue<string>();
                     if (!string.IsNullOrWhiteSpace(areaReference)) {
                         usedAreas.Add(areaReference);
                     }
                 }
                 
                 // Indexing [0] relies on the non-empty check above.
-                errors += $"{NewLine}{GetFileName(path)}: {node["Stream"].AsArray().Count:d} Data Tracks, {usedAreas.Count:d} Areas, {node["Stream"][0]["@n"]} first (ImageSub)";
+                errors += $"{NewLine}{GetFileName(path)}: {node[qa.Resources.ds()].AsArray().Count:d} Data Tracks, {usedAreas.Count:d} Areas, {node[qa.Resources.ds()][0][qa.Resources.EO()]} first (ImageSub)";
                 if (bbcStreaming) {
                     VerifyOrThrow(usedAreas.Count > 0, "There are no Areas used, so static width can't be calculated.");
                 }
@@ -221,7 +221,7 @@ namespace App {
         }
         
         private static void InvokeUpdate(ref ReflectionTarget target) {
-            target.type.GetMethod("dj", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target.window, null);
+            target.type.GetMethod("Tick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target.window, null);
         }
         
         /// <summary>
