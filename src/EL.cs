@@ -255,8 +255,9 @@ namespace App {
         /// <summary> Name of the MIDI port that timecode is sent to. </summary>
         internal const string SendPort = "Subtitle Prompter LANTEBEX Send";
         
-        /// <summary> Name of the MIDI port that timecode is received from. </summary>
-        internal const string ReceivePort = "Subtitle Prompter LANTEBEX Receive";
+        /// <summary> Name of the MIDI port that timecode is received from. Windows lists MIDI ports by
+        /// their first 31 characters, so the name is no longer than that. </summary>
+        internal const string ReceivePort = "Subtitle Prompter LANTEBEX Recv";
         
         /// <summary> Whether the receiving MIDI port is available. </summary>
         private static bool IsPortAvailable() {

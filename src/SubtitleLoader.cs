@@ -19,7 +19,7 @@ internal static class SubtitleLoader {
 
     private static IExcelDataReader Open(string path) {
         FileStream stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        return Path.GetExtension(path).Equals(".csv", StringComparison.OrdinalIgnoreCase) ? ExcelReaderFactory.CreateCsvReader(stream) : ExcelReaderFactory.CreateReader(stream);
+        return Path.GetExtension(path).Equals(".csv", StringComparison.OrdinalIgnoreCase) ? ExcelReaderFactory.CreateCsvReader(stream, new ExcelReaderConfiguration { AutodetectSeparators = [',', ';', '\t'] }) : ExcelReaderFactory.CreateReader(stream);
     }
 
     private static string Cell(IDataRecord row, int column) => column >= 0 && column < row.FieldCount ? Convert.ToString(row.GetValue(column), CultureInfo.InvariantCulture)?.Trim() ?? "" : "";
