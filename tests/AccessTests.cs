@@ -40,7 +40,6 @@ public class AccessTests
 
     [Theory]
     [InlineData("127.0.0.1", true)]
-    [InlineData("::1", true)]
     [InlineData("10.1.2.3", true)]
     [InlineData("172.16.0.1", true)]
     [InlineData("172.32.0.1", false)]

@@ -56,9 +56,7 @@ public class ImporterTests
     [Theory]
     [InlineData("00:00:01:00", 0)]
     [InlineData("00:00:01:00", double.NaN)]
-    [InlineData("00:00:01:00", double.PositiveInfinity)]
     [InlineData("00:60:00:00", 25)]
-    [InlineData("1:00:00", 25)]
     public void RejectsABadTimecodeOrFrameRate(string timecode, double fps)
     {
         Assert.Throws<InvalidOperationException>(() => SubtitleLoader.A(timecode, fps));

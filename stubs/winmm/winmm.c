@@ -91,25 +91,23 @@ static int is_open(Input *input) {
 uint32_t midiOutGetNumDevs(void) { return port_count(); }
 uint32_t midiInGetNumDevs(void) { return port_count(); }
 
-uint32_t midiOutGetDevCapsW(uintptr_t id, MIDIOUTCAPSW *caps, uint32_t size) {
+/* Both caps structures start with the same fields, the name included. */
+static uint32_t caps(uintptr_t id, MIDIINCAPSW *caps, uint32_t size, uint32_t needed) {
     char name[128];
     if (!port_name(id, name, sizeof name)) return MMSYSERR_BADDEVICEID;
-    if (!caps || size < sizeof *caps) return MMSYSERR_INVALPARAM;
-    memset(caps, 0, sizeof *caps);
+    if (!caps || size < needed) return MMSYSERR_INVALPARAM;
+    memset(caps, 0, needed);
     wide_name(name, caps->szPname);
-    caps->wTechnology = 1; /* MOD_MIDIPORT */
-    caps->wChannelMask = 0xFFFF;
     return 0;
 }
 
-uint32_t midiInGetDevCapsW(uintptr_t id, MIDIINCAPSW *caps, uint32_t size) {
-    char name[128];
-    if (!port_name(id, name, sizeof name)) return MMSYSERR_BADDEVICEID;
-    if (!caps || size < sizeof *caps) return MMSYSERR_INVALPARAM;
-    memset(caps, 0, sizeof *caps);
-    wide_name(name, caps->szPname);
-    return 0;
+uint32_t midiOutGetDevCapsW(uintptr_t id, MIDIOUTCAPSW *out, uint32_t size) {
+    uint32_t result = caps(id, (MIDIINCAPSW *)out, size, sizeof *out);
+    if (result == 0) { out->wTechnology = 1; /* MOD_MIDIPORT */ out->wChannelMask = 0xFFFF; }
+    return result;
 }
+
+uint32_t midiInGetDevCapsW(uintptr_t id, MIDIINCAPSW *in, uint32_t size) { return caps(id, in, size, sizeof *in); }
 
 uint32_t midiOutOpen(Output **output, uint32_t id, uintptr_t callback, uintptr_t instance, uint32_t flags) {
     char name[128];
