@@ -141,7 +141,7 @@ namespace App
 			double value;
 			// Non-numeric or non-finite values give 100; others are clamped to 50-200, so 300
 			// becomes 200.
-			return !double.TryParse(node?[key]?.ToString(), out value) || !double.IsFinite(value) ? 100.0 : Math.Clamp(value, 50.0, 200.0);
+			return !double.TryParse(node?[key]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value) || !double.IsFinite(value) ? 100.0 : Math.Clamp(value, 50.0, 200.0);
 		}
 		private object OverlayState()
 		{

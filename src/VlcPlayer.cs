@@ -56,13 +56,14 @@ internal sealed class VlcPlayer : IDisposable
         if(crop=="填满并裁切四边"||crop=="填满并裁切上下")
         {
             double output=(double)width/height;
-            // Crops the source to the output aspect. A 1920x1080 source in a 1024x768 output gives
-            // 1440:1080 with an x offset of 240.
+            // Crops the source to the output aspect, given as the borders left+top+right+bottom. A
+            // 1920x1080 source in a 1024x768 output gives 240+0+240+0.
             int cropWidth=Math.Min((int)sourceWidth,Math.Max(1,(int)Math.Round(sourceHeight*output)));
             int cropHeight=Math.Min((int)sourceHeight,Math.Max(1,(int)Math.Round(sourceWidth/output)));
             // "填满并裁切上下" anchors the crop at the top edge, and the other fill mode centres it
             // vertically.
-            right=$"{cropWidth}:{cropHeight}:{((long)sourceWidth-cropWidth)/2}:{(crop=="填满并裁切上下"?0:((long)sourceHeight-cropHeight)/2)}";
+            long left=((long)sourceWidth-cropWidth)/2,top=crop=="填满并裁切上下"?0:((long)sourceHeight-cropHeight)/2;
+            right=$"{left}+{top}+{sourceWidth-cropWidth-left}+{sourceHeight-cropHeight-top}";
         }
         // Any other mode sets an empty geometry. The property is written only on change.
         if(this.crop!=right){player.CropGeometry=right;this.crop=right;}

@@ -128,6 +128,7 @@ Thread.Sleep(500);
 File.WriteAllText(result.report,"OK: Windows MIDI SysEx, full timecode, and quarter-frame timecode.");
 }
 catch(Exception error){File.WriteAllText(result.report,error.ToString());Environment.ExitCode=1;}
+finally{Trace.Listeners.Remove(trace);}
 }
 private static void Log(string message,ref ReportContext result)
 {File.AppendAllText(result.report,DateTime.Now.ToString("HH:mm:ss.fff")+"  "+message+Environment.NewLine);}
