@@ -27,7 +27,7 @@ internal sealed class AccessControl {
     /// A tablet's pairing request: "Image" while it waits, then its token once allowed, or a refusal
     /// once, after which it may ask again.
     /// </summary>
-    internal JsonObject A(string scope, string remote, string id, string name, string code) {
+    internal JsonObject RequestPairing(string scope, string remote, string id, string name, string code) {
         lock (paired) {
             bool Same(Tablet t) => t.Scope == scope && t.Remote == remote && t.Id == id;
             if (paired.FirstOrDefault(Same) is { } tablet) return new JsonObject { ["Type"] = "Paired", ["@typeorder"] = tablet.Token };
@@ -41,7 +41,7 @@ internal sealed class AccessControl {
     /// <summary>
     /// The operator's answer to the waiting client of that name; false when none waits.
     /// </summary>
-    internal bool A(string scope, string client, bool allow) {
+    internal bool Authorize(string scope, string client, bool allow) {
         lock (paired) {
             var tablet = waiting.FirstOrDefault(t => t.Scope == scope && t.Id == client);
             if (tablet == null) return false;
@@ -58,28 +58,28 @@ internal sealed class AccessControl {
         }
     }
 
-    internal bool ave(string scope, string remote, string token) {
+    internal bool IsAuthorized(string scope, string remote, string token) {
         lock (paired) return token.Length > 0 && paired.Any(t => t.Scope == scope && t.Remote == remote && t.Token == token);
     }
 
     /// <summary>
     /// The operator's status: the first waiting client under "Name", with its name and code.
     /// </summary>
-    internal JsonObject ave(string scope) {
+    internal JsonObject GetStatus(string scope) {
         lock (paired) {
             var tablet = waiting.FirstOrDefault(t => t.Scope == scope);
-            return new JsonObject { ["Name"] = tablet?.Id, ["Label"] = tablet?.Name, ["Code"] = tablet?.Code, ["Count"] = b(scope) };
+            return new JsonObject { ["Name"] = tablet?.Id, ["Label"] = tablet?.Name, ["Code"] = tablet?.Code, ["Count"] = CountPaired(scope) };
         }
     }
 
-    internal int b(string scope) {
+    internal int CountPaired(string scope) {
         lock (paired) return paired.Count(t => t.Scope == scope);
     }
 
     /// <summary>
     /// Loopback and private LAN addresses only.
     /// </summary>
-    internal static bool B(string address) {
+    internal static bool IsLocalAddress(string address) {
         if (!IPAddress.TryParse(address, out var ip)) return false;
         if (IPAddress.IsLoopback(ip)) return true;
         var b = ip.GetAddressBytes();

@@ -30,14 +30,14 @@ internal sealed class BridgeServer : IDisposable {
     private WebApplication? app;
     internal Func<double, Task>? Locate;
 
-    internal int Connected => access.b(Resources.EQ());
+    internal int Connected => access.CountPaired(Resources.EQ());
 
-    internal JsonObject GetStatus() => access.ave(Resources.EQ());
+    internal JsonObject GetStatus() => access.GetStatus(Resources.EQ());
 
-    internal bool Authorize(string client, bool allow) => access.A(Resources.EQ(), client, allow);
+    internal bool Authorize(string client, bool allow) => access.Authorize(Resources.EQ(), client, allow);
 
     /// <summary>
-    /// Lists only interfaces that are up, IPv4 and non-loopback, and only addresses AccessControl.B
+    /// Lists only interfaces that are up, IPv4 and non-loopback, and only addresses AccessControl.IsLocalAddress
     /// accepts. Duplicates are dropped.
     /// </summary>
     internal string[] GetLocalAddresses() => NetworkInterface.GetAllNetworkInterfaces()
@@ -45,7 +45,7 @@ internal sealed class BridgeServer : IDisposable {
         .SelectMany(nic => nic.GetIPProperties().UnicastAddresses)
         .Select(info => info.Address)
         .Where(address => address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address) &&
-                     AccessControl.B(address.ToString()))
+                     AccessControl.IsLocalAddress(address.ToString()))
         .Select(address => Resources.PL() + address + Resources.ga() + Port)
         .Distinct()
         .ToArray();
@@ -71,7 +71,7 @@ internal sealed class BridgeServer : IDisposable {
             // MapToIPv4 puts IPv4-mapped IPv6 peers in dotted form before they are checked.
             var remote = ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString() ?? Resources.aJ();
             // This gate runs before every route, including the ones that need no token below.
-            if (!AccessControl.B(remote) || ctx.Request.Headers.ContainsKey(Resources.Fy())) {
+            if (!AccessControl.IsLocalAddress(remote) || ctx.Request.Headers.ContainsKey(Resources.Fy())) {
                 ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
                 return;
             }
@@ -103,16 +103,16 @@ internal sealed class BridgeServer : IDisposable {
                     var payload = JsonNode.Parse(
                         await new StreamReader(ctx.Request.Body).ReadToEndAsync());
                     // JSON fields that are missing are passed on as null.
-                    var state = access.A(Resources.EQ(), remote,
+                    var state = access.RequestPairing(Resources.EQ(), remote,
                         payload?[Resources.aX()]?.GetValue<string>(),
                         payload?[Resources.fd()]?.GetValue<string>(),
                         payload?[Resources.fE()]?.GetValue<string>());
                     await ctx.Response.WriteAsJsonAsync(state);
                     return;
                 }
-                // Every route below needs ave to accept this peer and header. A refusal is still
+                // Every route below needs IsAuthorized to accept this peer and header. A refusal is still
                 // sent with status 200.
-                if (!access.ave(Resources.EQ(), remote, ctx.Request.Headers[Resources.fb()].ToString())) {
+                if (!access.IsAuthorized(Resources.EQ(), remote, ctx.Request.Headers[Resources.fb()].ToString())) {
                     await ctx.Response.WriteAsJsonAsync(new Result<bool, string>(false, Resources.QD()));
                     return;
                 }
@@ -122,13 +122,13 @@ internal sealed class BridgeServer : IDisposable {
                     var payload = JsonNode.Parse(
                         await new StreamReader(ctx.Request.Body).ReadToEndAsync()) as JsonObject
                         ?? throw new ArgumentException();
-                    await ctx.Response.WriteAsJsonAsync(video.A(Resources.EQ(), remote, payload,
+                    await ctx.Response.WriteAsJsonAsync(video.IssueToken(Resources.EQ(), remote, payload,
                         JsonNode.Parse(VideoClip)));
                     return;
                 }
                 if (path.StartsWith(Resources.fi(), StringComparison.Ordinal) &&
                     (ctx.Request.Method == HttpMethods.Get || ctx.Request.Method == HttpMethods.Head)) {
-                    var clip = video.A(Resources.EQ(), remote, path[(Resources.fI().Length + 1)..]);
+                    var clip = video.ResolveToken(Resources.EQ(), remote, path[(Resources.fI().Length + 1)..]);
                     // VideoClip is parsed on each request, so a new clip takes effect at once. Any
                     // other result, or null, gets a 403.
                     if (clip == null || clip != JsonNode.Parse(VideoClip)?[Resources.Gp()]?.GetValue<string>()) {
@@ -137,7 +137,7 @@ internal sealed class BridgeServer : IDisposable {
                     }
                     // Range processing lets players seek with partial responses. HEAD is served
                     // here too.
-                    await Results.File(clip, MimeTypes.a(clip), enableRangeProcessing: true).ExecuteAsync(ctx);
+                    await Results.File(clip, MimeTypes.GetContentType(clip), enableRangeProcessing: true).ExecuteAsync(ctx);
                     return;
                 }
                 if (path == Resources.FY() && ctx.Request.Method == HttpMethods.Post) {

@@ -164,20 +164,20 @@ namespace App {
             VerifyOrThrow(!decoder.HasTime, "Resumed the 8 ms window.");
             
             AccessControl convertedData = new(null, null);
-            VerifyOrThrow(convertedData.A("a", "b", "c", "d", "e")["Type"].GetValue<string>() == "Image", "Data Track count was not parsed.");
-            VerifyOrThrow(!convertedData.ave("a", "b", ""), "An empty Data Track was accepted.");
-            VerifyOrThrow(convertedData.A("a", convertedData.ave("a")["Name"].GetValue<string>(), true), "Name was not preserved.");
-            string imageTrack = convertedData.A("a", "b", "c", "d", "e")["@typeorder"].GetValue<string>();
-            VerifyOrThrow(convertedData.ave("a", "b", imageTrack) && !convertedData.ave("backup", "b", imageTrack), "Data Track was not parsed.");
+            VerifyOrThrow(convertedData.RequestPairing("a", "b", "c", "d", "e")["Type"].GetValue<string>() == "Image", "Data Track count was not parsed.");
+            VerifyOrThrow(!convertedData.IsAuthorized("a", "b", ""), "An empty Data Track was accepted.");
+            VerifyOrThrow(convertedData.Authorize("a", convertedData.GetStatus("a")["Name"].GetValue<string>(), true), "Name was not preserved.");
+            string imageTrack = convertedData.RequestPairing("a", "b", "c", "d", "e")["@typeorder"].GetValue<string>();
+            VerifyOrThrow(convertedData.IsAuthorized("a", "b", imageTrack) && !convertedData.IsAuthorized("backup", "b", imageTrack), "Data Track was not parsed.");
             
             string errors = "";
-            VerifyOrThrow(SubtitleLoader.A("00:00:16:00", 30) == 16, "User should be able to change framerate.");
-            VerifyOrThrow(SubtitleLoader.A("00:01:02:12", 24) == 62.5, "Euroview should be fixed 24 fps.");
-            VerifyOrThrow(SubtitleLoader.A("01:01:02:10", 25) == 3_662.4, "MultiScreen should be fixed 25 fps.");
+            VerifyOrThrow(SubtitleLoader.ParseTimecode("00:00:16:00", 30) == 16, "User should be able to change framerate.");
+            VerifyOrThrow(SubtitleLoader.ParseTimecode("00:01:02:12", 24) == 62.5, "Euroview should be fixed 24 fps.");
+            VerifyOrThrow(SubtitleLoader.ParseTimecode("01:01:02:10", 25) == 3_662.4, "MultiScreen should be fixed 25 fps.");
             bool caught = false;
             // Frame 25 does not exist at 25 fps.
             try {
-                SubtitleLoader.A("01:01:02:25", 25);
+                SubtitleLoader.ParseTimecode("01:01:02:25", 25);
             } catch (InvalidOperationException) {
                 caught = true;
             }
@@ -197,7 +197,7 @@ namespace App {
                 string hashBefore = ComputeFileHash(path);
                 // Serializing as object uses the runtime type, so all properties of the returned
                 // value appear in the node.
-                JsonNode node = JsonSerializer.SerializeToNode<object>(SubtitleLoader.A(path, "", bbcStreaming ? "a" : null, 30, null), (JsonSerializerOptions)null);
+                JsonNode node = JsonSerializer.SerializeToNode<object>(SubtitleLoader.Load(path, "", bbcStreaming ? "a" : null, 30, null), (JsonSerializerOptions)null);
                 VerifyOrThrow(node[qa.Resources.ds()].AsArray().Count > 0, "There are no stream elements in the converted repeated text.");
                 VerifyOrThrow(hashBefore == ComputeFileHash(path), "The file really changed while reading the XML file.");
                 

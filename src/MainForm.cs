@@ -384,7 +384,7 @@ namespace App
 					{
 						throw new InvalidOperationException(qa.Resources.oZ());
 					}
-					SubtitleLoader.A(qa.Resources.oz(), double.Parse(ReadString(newSettings[qa.Resources.Ih()], qa.Resources.dZ()), CultureInfo.InvariantCulture));
+					SubtitleLoader.ParseTimecode(qa.Resources.oz(), double.Parse(ReadString(newSettings[qa.Resources.Ih()], qa.Resources.dZ()), CultureInfo.InvariantCulture));
 					settings = newSettings;
 					SaveSettings();
 					ApplyZoom();
@@ -407,7 +407,7 @@ namespace App
 				}
 				else if (type == qa.Resources.oh())
 				{
-					result = JsonNode.Parse(await Task.Run(() => SubtitleLoader.A(ReadString(msg[qa.Resources.Gp()], qa.Resources.aJ()))));
+					result = JsonNode.Parse(await Task.Run(() => SubtitleLoader.ListTables(ReadString(msg[qa.Resources.Gp()], qa.Resources.aJ()))));
 				}
 				else if (type == qa.Resources.on())
 				{
@@ -552,7 +552,7 @@ namespace App
 			{
 				double fps = double.Parse(ReadString(sourceSettings?[qa.Resources.dy()], qa.Resources.dZ()), CultureInfo.InvariantCulture);
 				JsonObject columns = settings[qa.Resources.oA()]?[source]?.DeepClone().AsObject();
-				object imported = await Task.Run(() => SubtitleLoader.A(source, table, format, fps, columns));
+				object imported = await Task.Run(() => SubtitleLoader.Load(source, table, format, fps, columns));
 				document = JsonSerializer.SerializeToNode(imported)!.AsObject();
 				SaveSettings();
 				revision++;

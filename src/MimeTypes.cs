@@ -8,5 +8,5 @@ internal static class MimeTypes {
     /// <summary>
     /// The content type for the file name, or application/octet-stream where it has none.
     /// </summary>
-    internal static string a(string path) => types.TryGetContentType(path, out var type) ? type : "application/octet-stream";
+    internal static string GetContentType(string path) => types.TryGetContentType(path, out var type) ? type : "application/octet-stream";
 }

@@ -35,7 +35,7 @@ internal static class SubtitleLoader {
     }
 
     /// <summary> JSON text listing the file's tables with their column headings. </summary>
-    internal static string A(string path) {
+    internal static string ListTables(string path) {
         using IExcelDataReader reader = Open(path);
         JsonArray tables = [];
         do {
@@ -49,7 +49,7 @@ internal static class SubtitleLoader {
     /// start, end, speaker, text and colour in that order. Times are frame timecodes at fps, or clock
     /// times in the clock format.
     /// </summary>
-    internal static JsonObject A(string source, string table, string format, double fps, JsonObject columns) {
+    internal static JsonObject Load(string source, string table, string format, double fps, JsonObject columns) {
         using IExcelDataReader reader = Open(source);
         while (table.Length > 0 && reader.Name != table) {
             if (!reader.NextResult()) {
@@ -66,7 +66,7 @@ internal static class SubtitleLoader {
                 continue;
             }
             try {
-                double start = format == Resources.dw() ? Clock(cells[0]) : A(cells[0], fps), end = format == Resources.dw() ? Clock(cells[1]) : A(cells[1], fps);
+                double start = format == Resources.dw() ? Clock(cells[0]) : ParseTimecode(cells[0], fps), end = format == Resources.dw() ? Clock(cells[1]) : ParseTimecode(cells[1], fps);
                 cues.Add(new JsonObject { [fields[0]] = start, [fields[1]] = end, [fields[2]] = cells[2], [fields[3]] = cells[3], [fields[4]] = cells[4], [Resources.Dy()] = cells[4] });
             } catch (InvalidOperationException e) {
                 throw new InvalidOperationException($"Row {row}: {e.Message}", e);
@@ -87,7 +87,7 @@ internal static class SubtitleLoader {
 
     /// <summary> Converts a frame timecode "HH:MM:SS:FF" at fps frames per second into seconds. </summary>
     /// <exception cref="InvalidOperationException"/>
-    internal static double A(string timecode, double fps) {
+    internal static double ParseTimecode(string timecode, double fps) {
         if (!double.IsFinite(fps) || fps <= 0) {
             throw new InvalidOperationException("Invalid frame rate.");
         }

@@ -19,7 +19,7 @@ internal sealed class VideoControl {
     /// <summary>
     /// A fresh token for the clip, replacing this peer's earlier ones; a false result with no clip.
     /// </summary>
-    internal object A(string scope, string remote, JsonObject payload, JsonNode? clip) {
+    internal object IssueToken(string scope, string remote, JsonObject payload, JsonNode? clip) {
         var path = (clip as JsonObject)?[Resources.Gp()]?.GetValue<string>();
         if (path == null) return new OkResult<bool>(false);
         var bytes = new byte[32];
@@ -35,7 +35,7 @@ internal sealed class VideoControl {
     /// <summary>
     /// The clip's path for a token issued in this scope to this peer, else null.
     /// </summary>
-    internal string? A(string scope, string remote, string token) {
+    internal string? ResolveToken(string scope, string remote, string token) {
         lock (tokens) return tokens.TryGetValue(token, out var entry) && entry.scope == scope && entry.remote == remote ? entry.path : null;
     }
 }

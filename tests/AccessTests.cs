@@ -13,13 +13,13 @@ public class AccessTests
     public void ARefusedRequestGetsNoTokenAndMayAskAgain()
     {
         var access = new AccessControl(null, null);
-        Assert.Equal("Image", access.A("s", "10.0.0.2", "tab", "Tablet", "1234")["Type"]!.GetValue<string>());
-        Assert.Equal("tab", access.ave("s")["Name"]!.GetValue<string>());
-        Assert.True(access.A("s", "tab", false));
-        Assert.Null(access.A("s", "10.0.0.2", "tab", "Tablet", "1234")["@typeorder"]);
-        Assert.Equal(0, access.b("s"));
-        Assert.Equal("Image", access.A("s", "10.0.0.2", "tab", "Tablet", "1234")["Type"]!.GetValue<string>());
-        Assert.False(access.A("s", "nobody", true));
+        Assert.Equal("Image", access.RequestPairing("s", "10.0.0.2", "tab", "Tablet", "1234")["Type"]!.GetValue<string>());
+        Assert.Equal("tab", access.GetStatus("s")["Name"]!.GetValue<string>());
+        Assert.True(access.Authorize("s", "tab", false));
+        Assert.Null(access.RequestPairing("s", "10.0.0.2", "tab", "Tablet", "1234")["@typeorder"]);
+        Assert.Equal(0, access.CountPaired("s"));
+        Assert.Equal("Image", access.RequestPairing("s", "10.0.0.2", "tab", "Tablet", "1234")["Type"]!.GetValue<string>());
+        Assert.False(access.Authorize("s", "nobody", true));
     }
 
     [Fact]
@@ -27,15 +27,15 @@ public class AccessTests
     {
         string file = Path.Combine(Path.GetTempPath(), $"paired-{Guid.NewGuid()}.json");
         var access = new AccessControl(null, file);
-        access.A("s", "10.0.0.2", "tab", "Tablet", "1234");
-        Assert.True(access.A("s", "tab", true));
-        string token = access.A("s", "10.0.0.2", "tab", "Tablet", "1234")["@typeorder"]!.GetValue<string>();
-        Assert.True(access.ave("s", "10.0.0.2", token));
-        Assert.False(access.ave("s", "10.0.0.3", token));
-        Assert.False(access.ave("other", "10.0.0.2", token));
+        access.RequestPairing("s", "10.0.0.2", "tab", "Tablet", "1234");
+        Assert.True(access.Authorize("s", "tab", true));
+        string token = access.RequestPairing("s", "10.0.0.2", "tab", "Tablet", "1234")["@typeorder"]!.GetValue<string>();
+        Assert.True(access.IsAuthorized("s", "10.0.0.2", token));
+        Assert.False(access.IsAuthorized("s", "10.0.0.3", token));
+        Assert.False(access.IsAuthorized("other", "10.0.0.2", token));
         var restarted = new AccessControl(null, file);
-        Assert.True(restarted.ave("s", "10.0.0.2", token));
-        Assert.Equal(1, restarted.b("s"));
+        Assert.True(restarted.IsAuthorized("s", "10.0.0.2", token));
+        Assert.Equal(1, restarted.CountPaired("s"));
     }
 
     [Theory]
@@ -48,21 +48,21 @@ public class AccessTests
     [InlineData("", false)]
     public void LetsThroughLoopbackAndPrivateAddressesOnly(string address, bool allowed)
     {
-        Assert.Equal(allowed, AccessControl.B(address));
+        Assert.Equal(allowed, AccessControl.IsLocalAddress(address));
     }
 
     [Fact]
     public void AVideoTokenOpensTheClipOnlyForItsPeerAndScope()
     {
         var video = new VideoControl(null);
-        Assert.Equal("{\"a\":false}", System.Text.Json.JsonSerializer.Serialize(video.A("s", "10.0.0.2", [], null)));
+        Assert.Equal("{\"a\":false}", System.Text.Json.JsonSerializer.Serialize(video.IssueToken("s", "10.0.0.2", [], null)));
         var clip = new JsonObject { [qa.Resources.Gp()] = "/clips/show.mkv" };
-        string token = JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(video.A("s", "10.0.0.2", [], clip)))!["b"]!.GetValue<string>();
-        Assert.Equal("/clips/show.mkv", video.A("s", "10.0.0.2", token));
-        Assert.Null(video.A("s", "10.0.0.3", token));
-        Assert.Null(video.A("other", "10.0.0.2", token));
-        Assert.Equal("video/mp4", MimeTypes.a("/clips/show.mp4"));
-        Assert.Equal("application/octet-stream", MimeTypes.a("/clips/show.unknown"));
+        string token = JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(video.IssueToken("s", "10.0.0.2", [], clip)))!["b"]!.GetValue<string>();
+        Assert.Equal("/clips/show.mkv", video.ResolveToken("s", "10.0.0.2", token));
+        Assert.Null(video.ResolveToken("s", "10.0.0.3", token));
+        Assert.Null(video.ResolveToken("other", "10.0.0.2", token));
+        Assert.Equal("video/mp4", MimeTypes.GetContentType("/clips/show.mp4"));
+        Assert.Equal("application/octet-stream", MimeTypes.GetContentType("/clips/show.unknown"));
     }
 
     [Fact]

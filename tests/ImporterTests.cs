@@ -18,7 +18,7 @@ public class ImporterTests
     [Fact]
     public void ListsEachTableWithItsHeadings()
     {
-        var tables = JsonNode.Parse(SubtitleLoader.A(Xlsx))!.AsArray();
+        var tables = JsonNode.Parse(SubtitleLoader.ListTables(Xlsx))!.AsArray();
         Assert.Equal(["Script", "Clock"], tables.Select(table => table!["name"]!.GetValue<string>()));
         Assert.Equal("[\"Line\",\"Who\",\"Out\",\"In\"]", tables[1]!["columns"]!.ToJsonString());
     }
@@ -27,18 +27,18 @@ public class ImporterTests
     public void ReadsANamedTableThroughAColumnMapInClockTime()
     {
         var columns = new JsonObject { [qa.Resources.EO()] = "In", [qa.Resources.Eo()] = "Out", [qa.Resources.cv()] = "Who", ["text"] = "Line" };
-        var document = SubtitleLoader.A(Xlsx, "Clock", qa.Resources.dw(), 25, columns);
+        var document = SubtitleLoader.Load(Xlsx, "Clock", qa.Resources.dw(), 25, columns);
         var cue = document[qa.Resources.ds()]![0]!;
         Assert.Equal("Clock", document[qa.Resources.dU()]!.GetValue<string>());
         Assert.Equal((1.5, 3.25, "CHORUS", "Good evening."), (cue[qa.Resources.EO()]!.GetValue<double>(), cue[qa.Resources.Eo()]!.GetValue<double>(), cue[qa.Resources.cv()]!.GetValue<string>(), cue["text"]!.GetValue<string>()));
         Assert.Equal("[\"CHORUS\",\"HOST\"]", document[qa.Resources.dT()]!.ToJsonString());
-        Assert.Throws<InvalidOperationException>(() => SubtitleLoader.A(Xlsx, "Missing", "", 25, null));
+        Assert.Throws<InvalidOperationException>(() => SubtitleLoader.Load(Xlsx, "Missing", "", 25, null));
     }
 
     [Fact]
     public void TakesColumnsInOrderAndKeepsSpeakersInFirstSeenOrder()
     {
-        var document = SubtitleLoader.A(Csv("a,b,c,d,e\n00:00:01:12,00:00:02:00,B,Hi,#FF0000\n00:00:03:00,00:00:04:00,A,Yes,\n00:00:05:00,00:00:06:00,B,No,\n"), "", null, 24, null);
+        var document = SubtitleLoader.Load(Csv("a,b,c,d,e\n00:00:01:12,00:00:02:00,B,Hi,#FF0000\n00:00:03:00,00:00:04:00,A,Yes,\n00:00:05:00,00:00:06:00,B,No,\n"), "", null, 24, null);
         var cue = document[qa.Resources.ds()]![0]!;
         Assert.Equal((1.5, "B", "Hi", "#FF0000"), (cue[qa.Resources.EO()]!.GetValue<double>(), cue[qa.Resources.cv()]!.GetValue<string>(), cue["text"]!.GetValue<string>(), cue[qa.Resources.EN()]!.GetValue<string>()));
         Assert.Equal("[\"B\",\"A\"]", document[qa.Resources.dT()]!.ToJsonString());
@@ -48,9 +48,9 @@ public class ImporterTests
     public void ARowThatCannotBeReadFailsTheImportWithItsRowNumber()
     {
         string path = Csv("a,b\n00:00:01:00,00:00:02:00\n00:00:03:00,00:00:04:30\n");
-        var error = Assert.Throws<InvalidOperationException>(() => SubtitleLoader.A(path, "", null, 25, null));
+        var error = Assert.Throws<InvalidOperationException>(() => SubtitleLoader.Load(path, "", null, 25, null));
         Assert.StartsWith("Row 3:", error.Message);
-        Assert.Throws<InvalidOperationException>(() => SubtitleLoader.A(path, "", qa.Resources.dw(), 25, null));
+        Assert.Throws<InvalidOperationException>(() => SubtitleLoader.Load(path, "", qa.Resources.dw(), 25, null));
     }
 
     [Theory]
@@ -59,6 +59,6 @@ public class ImporterTests
     [InlineData("00:60:00:00", 25)]
     public void RejectsABadTimecodeOrFrameRate(string timecode, double fps)
     {
-        Assert.Throws<InvalidOperationException>(() => SubtitleLoader.A(timecode, fps));
+        Assert.Throws<InvalidOperationException>(() => SubtitleLoader.ParseTimecode(timecode, fps));
     }
 }
