@@ -150,14 +150,14 @@ internal sealed class BridgeServer : IDisposable {
                     // The text after the first 11 characters must parse as an invariant-culture
                     // number. NaN and infinities are refused.
                     if (!double.TryParse(command[11..], NumberStyles.Float,
-                            CultureInfo.InvariantCulture, out var lat) || !double.IsFinite(lat)) {
+                            CultureInfo.InvariantCulture, out var seconds) || !double.IsFinite(seconds)) {
                         await ctx.Response.WriteAsJsonAsync(new Result<bool, string>(false, Resources.Qe()));
                         return;
                     }
                     // Failures from Locate come back as a false result with their message, not as
                     // the 400 below.
                     try {
-                        await Locate(lat);
+                        await Locate(seconds);
                         await ctx.Response.WriteAsJsonAsync(new OkResult<bool>(true));
                     } catch (Exception exc) {
                         await ctx.Response.WriteAsJsonAsync(new Result<bool, string>(false, exc.Message));

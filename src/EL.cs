@@ -15,7 +15,7 @@ namespace App {
     internal static class TimecodeParser {
         /// <summary> Converts a timestamp in the format "HH:mm:ss:ff" into the amount of seconds. </summary>
 		/// <exception cref="InvalidOperationException"/>
-        internal static double ParseSeconds(string s, int fps) {
+        internal static double ParseSeconds(string s, int rate) {
             // Null becomes an empty string, so it fails the match and throws
             // InvalidOperationException like any other bad input. Hours take one or two digits,
             // the other fields exactly two.
@@ -26,7 +26,7 @@ namespace App {
             
             // A fresh receiver per call decodes the timestamp the same way as live timecode, so
             // parsed and received times stay comparable.
-            TimecodeReceiver _ = new();
+            TimecodeReceiver receiver = new();
             
             int hr = int.Parse(match.Groups[1].Value);
             int min = int.Parse(match.Groups[2].Value);
@@ -39,15 +39,15 @@ namespace App {
                 throw new InvalidOperationException("Invalid SubtRec-LANTEBEX hours. LANTEBEX only supports 24-hr timecode.");
             }
             
-            _.ProcessFullFrame([0xf0,0x7f,0x7f,0x01,0x01,(byte)(hr | (fps << 5)),(byte)min,(byte)sec,(byte)fr,0xf7], 0);
-            if (!_.HasTime) {
-                // Rate code bits 5–6 of the hours byte come from fps, so fps is the two-bit LANTEBEX
-                // rate code (0–3), not a frame count. For example, hr = 2 and fps = 3 give 0x02 |
+            receiver.ProcessFullFrame([0xf0,0x7f,0x7f,0x01,0x01,(byte)(hr | (rate << 5)),(byte)min,(byte)sec,(byte)fr,0xf7], 0);
+            if (!receiver.HasTime) {
+                // Rate code bits 5–6 of the hours byte come from rate, the two-bit LANTEBEX
+                // rate code (0–3), not a frame count. For example, hr = 2 and rate = 3 give 0x02 |
                 // 0x60 = 0x62.
                 throw new InvalidOperationException("The answer should have a time.");
             }
             
-            return _.Seconds;
+            return receiver.Seconds;
         }
     }
     
@@ -64,16 +64,16 @@ namespace App {
                 // private members makes the test fail with NullReferenceException.
                 target.type.GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, settings);
                 target.type.GetField("document", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, JsonNode.Parse("{\"a\":{\"r\":11,\"s\":5,\"t\":0},\"b\":{\"r\":9,\"s\":9,\"t\":2},\"c\":{\"r\":10,\"s\":9,\"t\":3},\"d\":{\"r\":10,\"s\":12,\"t\":4},\"e\":{\"r\":9,\"s\":8,\"t\":5},\"f\":{\"r\":10,\"s\":7,\"t\":6},\"g\":{\"r\":10,\"s\":10,\"t\":7},\"h\":{\"r\":9,\"s\":10,\"t\":8},\"i\":{\"r\":14,\"s\":11,\"t\":9},\"j\":{\"r\":12,\"s\":8,\"t\":10},\"k\":{\"r\":12,\"s\":7,\"t\":11}}"));
-                BridgeServer timer = (BridgeServer)target.type.GetField("server", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target.window);
-                MidiInput timecodeReceive = (MidiInput)target.type.GetField("midi", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target.window);
+                BridgeServer server = (BridgeServer)target.type.GetField("server", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target.window);
+                MidiInput midi = (MidiInput)target.type.GetField("midi", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target.window);
                 InvokeUpdate(ref target);
                 // ReferenceEquals checks that the update keeps the same string instance when
                 // nothing changed. An equal but rebuilt document would fail this check.
-                string previous = timer.Document;
-                for (int _ = 0; _ < 100; _++) {
+                string previous = server.Document;
+                for (int i = 0; i < 100; i++) {
                     InvokeUpdate(ref target);
                 }
-                Verify(ReferenceEquals(previous, timer.Document), "The non-random document changed while requested to be consistent.");
+                Verify(ReferenceEquals(previous, server.Document), "The non-random document changed while requested to be consistent.");
                 
                 // This is the same node instance stored in the window, so the change is visible
                 // without setting the field again.
@@ -81,18 +81,18 @@ namespace App {
                 settings[qa.Resources.EM()] = LantebexBridge.SendPort;
                 target.type.GetField("tabletDocumentDirty", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target.window, true);
                 InvokeUpdate(ref target);
-                Verify(!ReferenceEquals(previous, timer.Document), "The time did not update after receiving a Stop All SysEx.");
-                previous = timer.Document;
-                timecodeReceive.Decoder.ProcessFullFrame([0xf0,0x7f,0x7f,0x01,0x01,0x60,0x00,0x00,0x00,0xf7], timecodeReceive.Now);
+                Verify(!ReferenceEquals(previous, server.Document), "The time did not update after receiving a Stop All SysEx.");
+                previous = server.Document;
+                midi.Decoder.ProcessFullFrame([0xf0,0x7f,0x7f,0x01,0x01,0x60,0x00,0x00,0x00,0xf7], midi.Now);
                 InvokeUpdate(ref target);
-                Verify(!ReferenceEquals(previous, timer.Document) && JsonNode.Parse(timer.Document)["b"]["s"].GetValue<bool>(), "The timing display didn't refresh, or the sequence display didn't restart after receiving a Full Quarter-Frame SysEx at frame 0.");
+                Verify(!ReferenceEquals(previous, server.Document) && JsonNode.Parse(server.Document)["b"]["s"].GetValue<bool>(), "The timing display didn't refresh, or the sequence display didn't restart after receiving a Full Quarter-Frame SysEx at frame 0.");
                 
-                previous = timer.Document;
+                previous = server.Document;
                 InvokeUpdate(ref target);
-                Verify(ReferenceEquals(previous, timer.Document), "The non-random document changed while requested to be consistent.");
-                timecodeReceive.Decoder = new();
+                Verify(ReferenceEquals(previous, server.Document), "The non-random document changed while requested to be consistent.");
+                midi.Decoder = new();
                 InvokeUpdate(ref target);
-                Verify(!JsonNode.Parse(timer.Document)["b"]["s"].GetValue<bool>(), "The Random Time display setting didn't refresh after the decoder was reset.");
+                Verify(!JsonNode.Parse(server.Document)["b"]["s"].GetValue<bool>(), "The Random Time display setting didn't refresh after the decoder was reset.");
                 
                 Console.WriteLine("Unit tests done.");
             } finally {
@@ -100,7 +100,7 @@ namespace App {
             }
         }
         
-        internal static void RunSuite(string[] xsltPaths) {
+        internal static void RunSuite(string[] paths) {
             TimecodeReceiver decoder = new();
             
             SysexBuilder builder = new();
@@ -124,8 +124,8 @@ namespace App {
             // Eight quarter-frame nibbles encode 01:05:12:00 with rate code 3. The piece number
             // goes into bits 4–6 of each data byte.
             int[] fields = [0, 0, 0x0c, 0, 5, 0, 1, 0x06];
-            for (int _ = 0; _ < 8; _++) {
-                decoder.ProcessQuarterFrame((_ << 4) | fields[_], 2 + (_ * 0.008));
+            for (int piece = 0; piece < 8; piece++) {
+                decoder.ProcessQuarterFrame((piece << 4) | fields[piece], 2 + (piece * 0.008));
             }
             // The expected 3912.0667 is two frames past the encoded time at 30 fps (3912 + 2/30).
             VerifyOrThrow(Math.Abs(decoder.Seconds - 3_912.0666666666666) < .0001 && decoder.IsRecentlyActive(2.06) && !decoder.IsRecentlyActive(3), "Didn't read all eight timing fields.");
@@ -144,16 +144,16 @@ namespace App {
             decoder = new();
             // Sending the pieces 7 down to 0 reverses direction, and the expected value is two
             // frames earlier: 3912 − 2/30 ≈ 3911.9333.
-            for (int _ = 7; _ >= 0; _--) {
-                decoder.ProcessQuarterFrame((_ << 4) | fields[_], 5 + ((7 - _) * 0.008));
+            for (int piece = 7; piece >= 0; piece--) {
+                decoder.ProcessQuarterFrame((piece << 4) | fields[piece], 5 + ((7 - piece) * 0.008));
             }
             VerifyOrThrow(decoder.Direction == -1 && Math.Abs(decoder.Seconds - 3_911.9333333333334) < .0001, "Always reverse direction if reverse timing SysEx is received.");
             VerifyOrThrow(Math.Abs(decoder.EstimateSecondsAt(6) - decoder.EstimateSecondsAt(7)) < .0001, "Forward timing only needs changed fields to be updated.");
             
             decoder = new();
             // Only pieces 0–6 are sent, so no complete time exists yet.
-            for (int _ = 0; _ < 7; _++) {
-                decoder.ProcessQuarterFrame((_ << 4) | fields[_], 8 + (_ * 0.008));
+            for (int piece = 0; piece < 7; piece++) {
+                decoder.ProcessQuarterFrame((piece << 4) | fields[piece], 8 + (piece * 0.008));
             }
             VerifyOrThrow(!decoder.HasTime, "No time should be returned if only seven SysEx are received in a 8 ms window at frame zero, because overlap from the previous second might occur.");
             
@@ -163,12 +163,12 @@ namespace App {
             decoder.ProcessQuarterFrame(0x76, 9.01);
             VerifyOrThrow(!decoder.HasTime, "Resumed the 8 ms window.");
             
-            AccessControl convertedData = new(null, null);
-            VerifyOrThrow(convertedData.RequestPairing("a", "b", "c", "d", "e")["Type"].GetValue<string>() == "Image", "Data Track count was not parsed.");
-            VerifyOrThrow(!convertedData.IsAuthorized("a", "b", ""), "An empty Data Track was accepted.");
-            VerifyOrThrow(convertedData.Authorize("a", convertedData.GetStatus("a")["Name"].GetValue<string>(), true), "Name was not preserved.");
-            string imageTrack = convertedData.RequestPairing("a", "b", "c", "d", "e")["@typeorder"].GetValue<string>();
-            VerifyOrThrow(convertedData.IsAuthorized("a", "b", imageTrack) && !convertedData.IsAuthorized("backup", "b", imageTrack), "Data Track was not parsed.");
+            AccessControl access = new(null, null);
+            VerifyOrThrow(access.RequestPairing("a", "b", "c", "d", "e")["Type"].GetValue<string>() == "Image", "Data Track count was not parsed.");
+            VerifyOrThrow(!access.IsAuthorized("a", "b", ""), "An empty Data Track was accepted.");
+            VerifyOrThrow(access.Authorize("a", access.GetStatus("a")["Name"].GetValue<string>(), true), "Name was not preserved.");
+            string token = access.RequestPairing("a", "b", "c", "d", "e")["@typeorder"].GetValue<string>();
+            VerifyOrThrow(access.IsAuthorized("a", "b", token) && !access.IsAuthorized("backup", "b", token), "Data Track was not parsed.");
             
             string errors = "";
             VerifyOrThrow(SubtitleLoader.ParseTimecode("00:00:16:00", 30) == 16, "User should be able to change framerate.");
@@ -185,8 +185,8 @@ namespace App {
             
             // Only an exact entry equal to the bare file name sets the flag. That file itself is
             // skipped below.
-            bool bbcStreaming = Array.IndexOf(xsltPaths, "BBC-SubRec.xslt") >= 0;
-            foreach (string path in xsltPaths) {
+            bool bbcStreaming = Array.IndexOf(paths, "BBC-SubRec.xslt") >= 0;
+            foreach (string path in paths) {
                 if (path == "BBC-SubRec.xslt") {
                     continue;
                 }
@@ -197,7 +197,7 @@ namespace App {
                 string hashBefore = ComputeFileHash(path);
                 // Serializing as object uses the runtime type, so all properties of the returned
                 // value appear in the node.
-                JsonNode node = JsonSerializer.SerializeToNode<object>(SubtitleLoader.Load(path, "", bbcStreaming ? "a" : null, 30, null), (JsonSerializerOptions)null);
+                JsonNode node = JsonSerializer.SerializeToNode<object>(SubtitleLoader.Load(path, "", bbcStreaming ? "a" : null, 30, null));
                 VerifyOrThrow(node[qa.Resources.ds()].AsArray().Count > 0, "There are no stream elements in the converted repeated text.");
                 VerifyOrThrow(hashBefore == ComputeFileHash(path), "The file really changed while reading the XML file.");
                 
@@ -227,14 +227,14 @@ namespace App {
         /// <summary>
         /// Throws a plain Exception so the run stops at the first failed check.
         /// </summary>
-        internal static void Verify(bool continue_, string message) {
-            if (!continue_) {
+        internal static void Verify(bool condition, string message) {
+            if (!condition) {
                 throw new Exception(message);
             }
         }
         
-        internal static void VerifyOrThrow(bool continue_, string message) {
-            if (!continue_) {
+        internal static void VerifyOrThrow(bool condition, string message) {
+            if (!condition) {
                 throw new Exception(message);
             }
         }
@@ -315,7 +315,7 @@ namespace App {
             
             // Polls 20 times at 100 ms, which gives the port about 2 s to appear after the service
             // call returns.
-            for (int _ = 0; _ < 20; _++) {
+            for (int attempt = 0; attempt < 20; attempt++) {
                 if (IsPortAvailable()) {
                     return ReceivePort;
                 }

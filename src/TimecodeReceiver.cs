@@ -46,7 +46,7 @@ internal sealed class TimecodeReceiver
         if(v.Length!=10||v[0]!=0xf0||v[1]!=0x7f||v[3]!=1||v[4]!=1||v[9]!=0xf7)return;
         mask=0;previous=-1;Accept(v[5]&31,v[6],v[7],v[8],(v[5]>>5)&3,now,false);
     }
-    private void Accept(int hh,int mm,int ss,int ff,int rate,double now,bool wait)
+    private void Accept(int hh,int mm,int ss,int ff,int rate,double now,bool running)
     {
         int fps=rate switch{0=>24,1=>25,_=>30};
         // In drop-frame, frames 0 and 1 do not exist at the start of minutes not divisible by 10.
@@ -57,10 +57,10 @@ internal sealed class TimecodeReceiver
         double total=(hh*3600+mm*60+ss)*fps+ff-(rate==2?2*(minute-minute/10):0);
         // A full quarter-frame run spans two frames, so two frames are added in the direction of
         // travel. The result never goes below 0.
-        double next=Math.Max(0,(total+(wait?2*direction:0))/size);
+        double next=Math.Max(0,(total+(running?2*direction:0))/size);
         // Revision changes on full frames and on jumps over 0.3 s, so readers can tell a
         // relocation from steady running.
-        if(!HasTime||Math.Abs(next-EstimateSecondsAt(now))>0.3||!wait)Revision++;
-        Seconds=next;RateCode=rate;HasTime=true;LastTime=LastMessage=now;Running=wait;
+        if(!HasTime||Math.Abs(next-EstimateSecondsAt(now))>0.3||!running)Revision++;
+        Seconds=next;RateCode=rate;HasTime=true;LastTime=LastMessage=now;Running=running;
     }
 }

@@ -22,14 +22,14 @@ internal static class TimecodeSelfTest
             if(!timecode.HasTime || Math.Abs(timecode.Seconds-seconds)>1.0/timecode.Rate+0.00001)throw new Exception("Bad LANTEBEX decoding.");
         }
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory,"LANTEBEX 自检.txt"),"LANTEBEX 软件功能自检通过。\r\n\r\n这一步不会与字幕功能程序并行工作。请把字幕功能程序备份或退出后，再启动字幕功能程序。");
-        var lantebex = new TimecodeReceiver();
+        var receiver = new TimecodeReceiver();
         // 0x61 carries rate code 3 and hour 1, which gives 01:00:10:00 = 3610 s. A full frame
         // leaves the clock stopped, so the estimate must not advance by time 100.
-        lantebex.ProcessFullFrame([0xf0,0x7f,0x7f,1,1,0x61,0,10,0,0xf7],1);
-        if(lantebex.IsRecentlyActive(2) || Math.Abs(lantebex.EstimateSecondsAt(100)-3610)>0.001)throw new Exception("Bad LANTEBEX time.");
+        receiver.ProcessFullFrame([0xf0,0x7f,0x7f,1,1,0x61,0,10,0,0xf7],1);
+        if(receiver.IsRecentlyActive(2) || Math.Abs(receiver.EstimateSecondsAt(100)-3610)>0.001)throw new Exception("Bad LANTEBEX time.");
         // A later full frame replaces the position outright, with no extrapolation.
-        lantebex.ProcessFullFrame([0xf0,0x7f,0x7f,1,1,0x61,0,20,0,0xf7],101);
-        if(Math.Abs(lantebex.EstimateSecondsAt(101)-3620)>0.001)throw new Exception("LANTEBEX did not keep its backward direction.");
+        receiver.ProcessFullFrame([0xf0,0x7f,0x7f,1,1,0x61,0,20,0,0xf7],101);
+        if(Math.Abs(receiver.EstimateSecondsAt(101)-3620)>0.001)throw new Exception("LANTEBEX did not keep its backward direction.");
         File.AppendAllText(Path.Combine(AppContext.BaseDirectory,"LANTEBEX 自检.txt"),Environment.NewLine+"反倒和正方向时钟自检通过。");
     }
 }

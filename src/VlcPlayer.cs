@@ -47,13 +47,13 @@ internal sealed class VlcPlayer : IDisposable
         started=true;lastSeek=0;FilePath=path;crop=null;
     }
 
-    internal void ApplyAspectCrop(string crop,int width,int height)
+    internal void ApplyAspectCrop(string mode,int width,int height)
     {
         uint sourceWidth=0,sourceHeight=0;
         player.Size(0,ref sourceWidth,ref sourceHeight);
         if(sourceWidth==0||sourceHeight==0||width<=0||height<=0)return;
-        string right="";
-        if(crop=="填满并裁切四边"||crop=="填满并裁切上下")
+        string geometry="";
+        if(mode=="填满并裁切四边"||mode=="填满并裁切上下")
         {
             double output=(double)width/height;
             // Crops the source to the output aspect, given as the borders left+top+right+bottom. A
@@ -62,11 +62,11 @@ internal sealed class VlcPlayer : IDisposable
             int cropHeight=Math.Min((int)sourceHeight,Math.Max(1,(int)Math.Round(sourceWidth/output)));
             // "填满并裁切上下" anchors the crop at the top edge, and the other fill mode centres it
             // vertically.
-            long left=((long)sourceWidth-cropWidth)/2,top=crop=="填满并裁切上下"?0:((long)sourceHeight-cropHeight)/2;
-            right=$"{left}+{top}+{sourceWidth-cropWidth-left}+{sourceHeight-cropHeight-top}";
+            long left=((long)sourceWidth-cropWidth)/2,top=mode=="填满并裁切上下"?0:((long)sourceHeight-cropHeight)/2;
+            geometry=$"{left}+{top}+{sourceWidth-cropWidth-left}+{sourceHeight-cropHeight-top}";
         }
         // Any other mode sets an empty geometry. The property is written only on change.
-        if(this.crop!=right){player.CropGeometry=right;this.crop=right;}
+        if(crop!=geometry){player.CropGeometry=geometry;crop=geometry;}
     }
 
     internal void SeekAndSync(double seconds,bool target,bool available)

@@ -86,18 +86,18 @@ for(int suite=0;suite<2;suite++)
 {
 Log("Running port suite "+suite,ref result);
 // PORT_IN and PORT_OUT override the default input name and the output match.
-string? originalIn=Environment.GetEnvironmentVariable("PORT_IN"),originalOut=Environment.GetEnvironmentVariable("PORT_OUT");
-using var gateway=new MidiInput();
-gateway.Open(originalIn??"MSauto");
+string? portIn=Environment.GetEnvironmentVariable("PORT_IN"),portOut=Environment.GetEnvironmentVariable("PORT_OUT");
+using var input=new MidiInput();
+input.Open(portIn??"MSauto");
 Log("Opened application MIDI input.",ref result);
 uint target=uint.MaxValue;
-var targetFound=Stopwatch.StartNew();
-while(target==uint.MaxValue&&targetFound.ElapsedMilliseconds<12000)
+var search=Stopwatch.StartNew();
+while(target==uint.MaxValue&&search.ElapsedMilliseconds<12000)
 {
 // With PORT_OUT set, the name must match exactly; otherwise it must contain MP-SD and be new or
 // renamed since startup.
 foreach(var output in NamedOutputs())
-if(originalOut!=null?output.Value==originalOut:output.Value.Contains("MP-SD",StringComparison.OrdinalIgnoreCase)&&(!existing.TryGetValue(output.Key,out var previous)||previous!=output.Value))
+if(portOut!=null?output.Value==portOut:output.Value.Contains("MP-SD",StringComparison.OrdinalIgnoreCase)&&(!existing.TryGetValue(output.Key,out var previous)||previous!=output.Value))
 {target=output.Key;break;}
 if(target==uint.MaxValue) Thread.Sleep(100);
 }
@@ -109,8 +109,8 @@ try
 Log("Opened target output.",ref result);
 SendFullTimecode(handle);
 var wait=Stopwatch.StartNew();
-while(!gateway.Decoder.HasTime&&wait.ElapsedMilliseconds<3000){Thread.Sleep(10);gateway.Drain();}
-Require(gateway.Decoder.HasTime&&Math.Abs(gateway.Decoder.Seconds-3912)<.001,"SysEx LANTEBEX full timecode timed out.");
+while(!input.Decoder.HasTime&&wait.ElapsedMilliseconds<3000){Thread.Sleep(10);input.Drain();}
+Require(input.Decoder.HasTime&&Math.Abs(input.Decoder.Seconds-3912)<.001,"SysEx LANTEBEX full timecode timed out.");
 // Quarter frames for 01:05:12:00 at 30 fps carry the piece number in the high nibble and the value
 // in the low; piece 7's 6 holds rate code 3.
 int[] nibbles={0,0,12,0,5,0,1,6};
@@ -118,11 +118,11 @@ for(int i=0;i<8;i++){Check(midiOutShortMsg(handle,(uint)(0xF1|((i<<4|nibbles[i])
 wait.Restart();
 // Waits for nine messages, the SysEx plus eight quarter frames; the expected time is 3912 + 2/30
 // s.
-while(gateway.Messages<9&&wait.ElapsedMilliseconds<3000){Thread.Sleep(10);gateway.Drain();}
-Require(gateway.Messages>=9&&Math.Abs(gateway.Decoder.Seconds-3912.066666666666)<.001,"LANTEBEX quarter-frame timecode timed out.");
+while(input.Messages<9&&wait.ElapsedMilliseconds<3000){Thread.Sleep(10);input.Drain();}
+Require(input.Messages>=9&&Math.Abs(input.Decoder.Seconds-3912.066666666666)<.001,"LANTEBEX quarter-frame timecode timed out.");
 }
 finally{midiOutReset(handle);midiOutClose(handle);}
-gateway.Dispose();
+input.Dispose();
 Thread.Sleep(500);
 }
 File.WriteAllText(result.report,"OK: Windows MIDI SysEx, full timecode, and quarter-frame timecode.");
