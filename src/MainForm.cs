@@ -110,8 +110,7 @@ namespace App
 				{
 					settings[qa.Resources.dx()] = new JsonObject();
 				}
-				var settingObj = settings[qa.Resources.dx()];
-				var cachedFormat = settingObj!.AsObject();
+				var cachedFormat = settings[qa.Resources.dx()]!.AsObject();
 				cachedFormat[Program.StartSource] = new JsonObject
 				{
 					{
@@ -138,10 +137,9 @@ namespace App
 		}
 		private static double ReadPercent(JsonNode node, string key)
 		{
-			double value;
 			// Non-numeric or non-finite values give 100; others are clamped to 50-200, so 300
 			// becomes 200.
-			return !double.TryParse(node?[key]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value) || !double.IsFinite(value) ? 100.0 : Math.Clamp(value, 50.0, 200.0);
+			return !double.TryParse(node?[key]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) || !double.IsFinite(value) ? 100.0 : Math.Clamp(value, 50.0, 200.0);
 		}
 		private object OverlayState()
 		{
@@ -643,9 +641,9 @@ namespace App
 				overlay.Update(overlayFrame);
 			}
 			JsonArray cues = document[qa.Resources.ds()]?.AsArray() ?? new JsonArray();
-			JsonNode jsonNode = settings[qa.Resources.El()];
+			JsonNode externalControl = settings[qa.Resources.El()];
 			// Blocked unless the setting is present and false, so external control starts blocked.
-			server.ExternalControlBlocked = jsonNode == null || jsonNode.GetValue<bool>();
+			server.ExternalControlBlocked = externalControl == null || externalControl.GetValue<bool>();
 			bool seekEnabled = !server.ExternalControlBlocked && decoder.HasTime && !string.IsNullOrEmpty(ReadString(settings[qa.Resources.EM()], qa.Resources.aJ()));
 			var switches = new PlaybackState2<bool, bool, bool, bool, bool, bool, bool>(false, seekEnabled, false, false, false, true, false);
 			// The tablet snapshot is rebuilt only when settings or the document changed, or the
@@ -762,7 +760,7 @@ namespace App
 			// other failure shows a message and closes the form.
 			try
 			{
-				await server.StartServer(39763);
+				await server.StartServer(BridgeServer.Port);
 				_ = Task.Run<string>(QueryLicenseStatus);
 				try
 				{

@@ -1,5 +1,5 @@
 namespace App{
-using Microsoft.Win32;using System;using System.Collections.Generic;using System.Diagnostics;using System.Drawing;using System.IO;using System.Net.Http;using System.Reflection;using System.Threading.Tasks;using System.Windows.Forms;using System.Linq;using El=System.Diagnostics.Process;using tf=System.Windows.Forms.Timer;using cn=System.Net;using pn=System.Net.NetworkInformation;using sel=System.Runtime.Versioning.SupportedOSPlatformAttribute;using sl=System.Security.Cryptography;using sj=System.Text.Json;using sjo=System.Text.Json.Nodes;using sr=System.Text.RegularExpressions;using sts=System.StringSplitOptions;using swm=System.Windows.Media;using swmi=System.Windows.Media.Imaging;using sws=System.Windows;using swt=System.Windows.Threading;using wd=System.Drawing;using wfo=System.Windows.Forms;
+using Microsoft.Win32;using System;using System.Collections.Generic;using System.Diagnostics;using System.Drawing;using System.IO;using System.Net.Http;using System.Reflection;using System.Threading.Tasks;using System.Windows.Forms;using System.Linq;
 static class Program{
 internal static string StartSource="",StartFormat="";
 /// <summary>
