@@ -37,8 +37,8 @@ internal sealed class BridgeServer : IDisposable {
     internal bool Authorize(string client, bool allow) => access.Authorize(Resources.EQ(), client, allow);
 
     /// <summary>
-    /// Lists only interfaces that are up, IPv4 and non-loopback, and only addresses AccessControl.IsLocalAddress
-    /// accepts. Duplicates are dropped.
+    /// Lists only interfaces that are up, IPv4 and non-loopback, and only addresses
+    /// AccessControl.IsLocalAddress accepts. Duplicates are dropped.
     /// </summary>
     internal string[] GetLocalAddresses() => NetworkInterface.GetAllNetworkInterfaces()
         .Where(nic => nic.OperationalStatus == OperationalStatus.Up)
@@ -110,8 +110,8 @@ internal sealed class BridgeServer : IDisposable {
                     await ctx.Response.WriteAsJsonAsync(state);
                     return;
                 }
-                // Every route below needs IsAuthorized to accept this peer and header. A refusal is still
-                // sent with status 200.
+                // Every route below needs IsAuthorized to accept this peer and header. A refusal is
+                // still sent with status 200.
                 if (!access.IsAuthorized(Resources.EQ(), remote, ctx.Request.Headers[Resources.fb()].ToString())) {
                     await ctx.Response.WriteAsJsonAsync(new Result<bool, string>(false, Resources.QD()));
                     return;
